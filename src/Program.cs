@@ -55,8 +55,9 @@ namespace ZipConsole
         static void HandleZip()
         {
             // Reset at the start of each round so a single zip after an "All" run gets the
-            // single-file key prompt.
+            // single-file key prompt, and a base-folder zip does not carry into the next pick.
             isFromAll = false;
+            CustomDomain = false;
 
             dicServerDirs = new Dictionary<string, string>();
 
@@ -90,8 +91,8 @@ namespace ZipConsole
             for (int i = 0; i < allpathkeys.Count; i++)
             {
                 // Prints the keys two per line. With four keys, i = 1 prints "1: k0, 2: k1" and
-                // sets last = 1; i = 3 prints indexes 2 and 3.
-                if ((i + 1) % 2 == 0)
+                // sets last = 1; i = 3 prints indexes 2 and 3. An odd last key is printed alone.
+                if ((i + 1) % 2 == 0 || i == allpathkeys.Count - 1)
                 {
                     WriteLine(string.Join(", ", allpathkeys.Where(T => allpathkeys.IndexOf(T) < i + 1 && (i > 1 ? allpathkeys.IndexOf(T) > last : allpathkeys.IndexOf(T) >= last)).Select(T => $"{allpathkeys.IndexOf(T) + 1 }: {T}").ToArray()), ConsoleColor.Green, ConsoleColor.White);
                     last = i;
