@@ -18,12 +18,9 @@ public class ZipConsoleTests
         run.Config.Descendants("add").Where(e => e.Attribute("key")!.Value.Contains('-') && !keys.Contains(e.Attribute("key")!.Value)).Remove();
         run.Project("CN-BI");
         run.Start();
-        var menu = run.WaitFor("0: All");
-        Assert.Contains("1: CN-BI, 2: CN-FI\n", menu);
-        Assert.Contains("3: KR-BI\n", menu);
-        run.Type("1\r");
-        run.Answer("N 自定义", "1000");
-        run.WaitFor(ZipRun.KeyPrompt);
+        run.WaitFor("1: CN-BI, 2: CN-FI\n");
+        run.WaitFor("3: KR-BI\n");
+        run.Zip("1", "1000");
         run.Quit();
     }
 

@@ -42,7 +42,7 @@ sealed class ZipRun : IDisposable
     public string Exe => Path.Combine(Root, "app", "ZipConsole.exe");
     public string Output { get { lock (output) return output.ToString(); } }
 
-    public void Set(string key, string value) =>
+    void Set(string key, string value) =>
         Config.Descendants("add").Single(e => (string?)e.Attribute("key") == key).SetAttributeValue("value", value);
 
     /// <summary>A project folder with a file in a subfolder and one with a Chinese name.</summary>
