@@ -55,7 +55,9 @@ namespace ZipConsole
         static void HandleZip()
         {
             // Reset at the start of each round so a single zip after an "All" run gets the
-            // single-file key prompt, and a base-folder zip does not carry into the next pick.
+            // single-file key prompt and is not zipped as "All" again, and a base-folder zip does
+            // not carry into the next pick.
+            isAll = false;
             isFromAll = false;
             CustomDomain = false;
 
@@ -193,6 +195,9 @@ namespace ZipConsole
                 versionName = Console.ReadLine();
                 allpathkeys.ForEach(dirpath =>
                 {
+                    // A round started inside the loop (bad version or zip error) clears isAll, so
+                    // the keys left are skipped once that round returns.
+                    if (!isAll) return;
                     // Clearing isAll before the last key means only the final archive shows the
                     // completion and key prompt.
                     if (allpathkeys.Last() == dirpath)
@@ -321,9 +326,9 @@ namespace ZipConsole
             }
 
             string zipDir;
-            // A bare version name goes straight under ZipFiles\<version>. isCustom then sends a
-            // later copy to the CopyDir root.
-            if (Regex.IsMatch(dirName, "^[0-9].[0-9].[0-9].[0-9]$"))
+            // A bare version name, or a custom name not of the form <key>_<name>, goes straight
+            // under ZipFiles\<name>. isCustom then sends a later copy to the CopyDir root.
+            if (Regex.IsMatch(dirName, "^[0-9].[0-9].[0-9].[0-9]$") || !dirName.Contains("_") || !dicServerDirs.ContainsKey(dirName.Split('_')[0]))
             {
                 zipDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), $"ZipFiles\\{dirName}");
                 isCustom = true;
@@ -461,7 +466,7 @@ namespace ZipConsole
                     }
                     // Waits for another key on the same archive, so the user can open or copy
                     // again.
-                    HandleKey(path);
+                    HandleKey(path, isselect);
                 }
                 else
                 {
@@ -479,7 +484,7 @@ namespace ZipConsole
                 {
                     System.Diagnostics.Process.Start(path);
                 }
-                HandleKey(path);
+                HandleKey(path, isselect);
             }
             else
             {
@@ -501,12 +506,13 @@ namespace ZipConsole
 
 
         /// <summary>
-        /// Recursively copies the contents of srcPath, overwriting existing files. destPath must
-        /// already exist; only subfolders are created here. With copyAll false, "Update" folders
-        /// and Update.exe/Update.pdb are left out.
+        /// Recursively copies the contents of srcPath, overwriting existing files. destPath and its
+        /// subfolders are created when missing. With copyAll false, "Update" folders and
+        /// Update.exe/Update.pdb are left out.
         /// </summary>
         public static void CopyDirectory(string srcPath, string destPath, bool copyAll = true)
         {
+            Directory.CreateDirectory(destPath);
             DirectoryInfo dir = new DirectoryInfo(srcPath);
             FileSystemInfo[] fileinfo = dir.GetFileSystemInfos();  
             foreach (FileSystemInfo fsinfo in fileinfo)

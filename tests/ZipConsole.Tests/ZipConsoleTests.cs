@@ -61,6 +61,12 @@ public class ZipConsoleTests
         run.Answer("请输入压缩文件名", "CN-BI_beta");
         run.WaitFor(ZipRun.KeyPrompt);
         Assert.Equal(ProjectEntries, ZipRun.Entries(run.Archive("CN-beta/BiologicalMedicine/CN-BI_beta.zip")));
+        run.Type("x");
+        run.Answer("0: All", "1");
+        run.Answer("N 自定义", "N");
+        run.Answer("请输入压缩文件名", "release");
+        run.WaitFor(ZipRun.KeyPrompt);
+        Assert.Equal(ProjectEntries, ZipRun.Entries(run.Archive("release/release.zip")));
         run.Quit();
     }
 
@@ -169,11 +175,14 @@ public class ZipConsoleTests
     }
 
     [Fact]
-    public void BadVersionOrPathStartsTheMenuAgainAndABlankNameIsAskedAgain()
+    public void BadVersionOrPathStartsTheMenuAgainOnceEvenFromAll_ABlankNameIsAskedAgain()
     {
         using var run = new ZipRun();
         run.Project("CN-BI");
+        run.Project("KR-FI");
         run.Start();
+        run.Answer("0: All", "0");
+        run.Answer("或 1000", "abc");
         run.Answer("0: All", "1");
         run.Answer("N 自定义", "1.2.3");
         run.Answer("0: All", Path.Combine(run.Root, "gone"));
