@@ -35,18 +35,6 @@ namespace ZipConsole
         [STAThread]
         static void Main(string[] args)
         {
-           
-            var ss=Regex.IsMatch("1235", "^\\d{4}$");
-            var ss2 = Regex.IsMatch("135", "^\\d{4}$");
-            var ss3 = Regex.IsMatch("51235。", "^\\d{4}$");
-
-
-            var ss4 = Regex.IsMatch("1.235", "^\\d{4}$");
-
-            var ss5 = Regex.IsMatch("1.2.3.5", "[0-9].[0-9].[0-9].[0-9]$");
-            var ss6 = Regex.IsMatch("1.2.3.5,", "^[0-9].[0-9].[0-9].[0-9]$");
-            var ss7 = Regex.IsMatch("1.2.3", "^[0-9].[0-9].[0-9].[0-9]$");
-
             HandleZip();
           
 
