@@ -74,8 +74,7 @@ namespace ZipConsole
 
             // Only appSettings keys containing '-' count as project entries. A key's index + 1 is
             // its menu number, and the segment after the first '-' selects its category.
-            var allkeys = ConfigurationManager.AppSettings.AllKeys.Where(T => T.Contains("-")).ToList();
-            var allpathkeys = allkeys;
+            var allpathkeys = ConfigurationManager.AppSettings.AllKeys.Where(T => T.Contains("-")).ToList();
             int last = 0;
             dicServerDirs.Clear();
             for (int i = 0; i < allpathkeys.Count; i++)
