@@ -405,31 +405,31 @@ namespace ZipConsole
                     {
                         if(isFromAll)
                         {
-                            dicServerDirs.Keys.ToList().ForEach(dir =>
+                            dicServerDirs.Keys.ToList().ForEach(dicKey =>
                             {
                                 
-                                var f = Path.GetFileNameWithoutExtension(dir).Split('_')[0];
-                                var name = dicServerDirs[f];
+                                var projectKey = Path.GetFileNameWithoutExtension(dicKey).Split('_')[0];
+                                var name = dicServerDirs[projectKey];
                                 var copyPath = Path.Combine(copypath, name);
-                                var isNew = f.Contains("CN") ? DIRNameCN : DIRNameKR;
-                                if (!Directory.Exists(Path.GetDirectoryName(isNew) +"\\"+ name))
+                                var lastZipDir = projectKey.Contains("CN") ? DIRNameCN : DIRNameKR;
+                                if (!Directory.Exists(Path.GetDirectoryName(lastZipDir) +"\\"+ name))
                                 {
-                                    WriteLine(Path.GetDirectoryName(isNew) + "\\" + name + "->目录不存在！", ConsoleColor.Red, ConsoleColor.White);
+                                    WriteLine(Path.GetDirectoryName(lastZipDir) + "\\" + name + "->目录不存在！", ConsoleColor.Red, ConsoleColor.White);
                                     // Returning from the lambda skips only this category, and the
                                     // loop goes on.
                                     return;
                                 }
-                                WriteLine("Coping..." + Path.GetDirectoryName(isNew) + "\\" + name + "->" + copyPath, ConsoleColor.White, ConsoleColor.Green);
+                                WriteLine("Coping..." + Path.GetDirectoryName(lastZipDir) + "\\" + name + "->" + copyPath, ConsoleColor.White, ConsoleColor.Green);
                              
-                                CopyDirectory(Path.GetDirectoryName(isNew) + "\\" + name, copyPath);
+                                CopyDirectory(Path.GetDirectoryName(lastZipDir) + "\\" + name, copyPath);
                             });
                         }
                         else
                         {
                             // path is the archive, e.g. "CN-BI_1.0.0.0.zip" maps to key "CN-BI".
                             // Its whole folder is copied to CopyDir\BiologicalMedicine.
-                            var f = Path.GetFileNameWithoutExtension(path).Split('_')[0];
-                            var name = dicServerDirs[f];
+                            var projectKey = Path.GetFileNameWithoutExtension(path).Split('_')[0];
+                            var name = dicServerDirs[projectKey];
                             var copyPath = Path.Combine(copypath, name);
                             WriteLine("Coping..." + Path.GetDirectoryName(path) + "->" + copyPath, ConsoleColor.White, ConsoleColor.Green);
                             CopyDirectory(Path.GetDirectoryName(path), copyPath);
