@@ -111,8 +111,6 @@ public class ZipConsoleTests
         run.Project("CN-BI");
         run.Project("KR-PA");
         var dragged = run.Project("dragged", run.Root);
-        Directory.CreateDirectory(Path.Combine(run.Copy, "BiologicalMedicine"));
-        Directory.CreateDirectory(Path.Combine(run.Copy, "Patent"));
         run.Start();
         run.Zip("1", "1000");
         run.Type("\x7f");
